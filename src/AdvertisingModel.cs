@@ -56,7 +56,7 @@ namespace MelvoRio
 
         public AdvertisingModel()
         {
-            if (!Settings.Default.isActiveAdv) 
+            if (!Properties.Settings.Default.isActiveAdv) 
                 BannerAdvertisingVisibility = "Collapsed";
             startShowAds();
         }

@@ -8,7 +8,7 @@ using System.Windows.Documents;
 namespace MelvoRio
 {
     //advertising upper block
-    public class AdvertisingViewModel : INotifyPropertyChange
+    public class AdvertisingViewModel : INotifyPropertyChanged
     {
         //Class paramets
         public static List<AdvertisingModel> advertising { get; set; }

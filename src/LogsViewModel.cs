@@ -8,7 +8,7 @@ namespace MelvoRio
    /// <summary>
    /// Exposes one shared logs model through a static list, replaced by each new instance.
    /// </summary>
-   public class LogsViewModel : INotifyPropertyChange
+   public class LogsViewModel : INotifyPropertyChanged
    {
 
       static private List<LogsModel> _logs;

@@ -11,7 +11,7 @@ namespace MelvoRio
     /// Exposes one preview player model through a static list, built only when the player feature
     /// is enabled in settings.
     /// </summary>
-    public class PlayerViewModel : INotifyPropertyChange
+    public class PlayerViewModel : INotifyPropertyChanged
     {
         static private List<PlayerModel> _player;
 

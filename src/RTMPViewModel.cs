@@ -9,7 +9,7 @@ namespace MelvoRio
     /// <summary>
     /// Exposes one RTMP model through a static list, created only when RTMP is enabled in settings.
     /// </summary>
-    public class RTMPViewModel : INotifyPropertyChange
+    public class RTMPViewModel : INotifyPropertyChanged
     {
         static private List<RTMPModel> _rtmp;
 

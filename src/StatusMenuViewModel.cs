@@ -8,7 +8,7 @@ namespace MelvoRio
    /// Holds one shared status menu model in a static list, replaced by each new instance of this
    /// view model.
    /// </summary>
-   public class StatusMenuViewModel : INotifyPropertyChange
+   public class StatusMenuViewModel : INotifyPropertyChanged
    {
       static private List<StatusMenuModel> _status;
 

@@ -12,7 +12,7 @@ namespace MelvoRio
     /// Builds the configured number of stream writers from saved settings. Constructing them can
     /// launch encoders at once because of autostart.
     /// </summary>
-    public class StreamWriterViewModel : INotifyPropertyChange
+    public class StreamWriterViewModel : INotifyPropertyChanged
     {
         static private List<StreamWriterModel> _streamWriter;
 

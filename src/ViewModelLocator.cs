@@ -1,5 +1,3 @@
-using MelvoRio.GUI;
-using MelvoRio.ViewModels;
 
 namespace MelvoRio
 {
