@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 
 namespace MelvoRio
@@ -629,6 +630,46 @@ namespace MelvoRio
 
 
 
+        }
+
+        /// <summary>
+        /// Runs a view model's focus command with the box's model, once the typed text is in the
+        /// model: the box's own binding may update after this handler.
+        /// </summary>
+        private static void runFocusCommand(RelayCommand command, object sender)
+        {
+            TextBox box = (TextBox)sender;
+            BindingExpression binding = box.GetBindingExpression(TextBox.TextProperty);
+            if (binding.IsDirty)
+            {
+                binding.UpdateSource();
+            }
+            command.Execute(box.DataContext);
+        }
+
+        private void streamWriterName_GotFocus(object sender, RoutedEventArgs e)
+        {
+            runFocusCommand(((ViewModelLocator)DataContext).StreamWriterViewModel.GotFocusProcessNameCommand, sender);
+        }
+
+        private void streamWriterName_LostFocus(object sender, RoutedEventArgs e)
+        {
+            runFocusCommand(((ViewModelLocator)DataContext).StreamWriterViewModel.LostFocusProcessNameCommand, sender);
+        }
+
+        private void streamWriterFfmpeg_LostFocus(object sender, RoutedEventArgs e)
+        {
+            runFocusCommand(((ViewModelLocator)DataContext).StreamWriterViewModel.LostFocusProcessExeCommand, sender);
+        }
+
+        private void playerFfmpeg_LostFocus(object sender, RoutedEventArgs e)
+        {
+            runFocusCommand(((ViewModelLocator)DataContext).PlayerViewModel.LostFocusProcessExeCommand, sender);
+        }
+
+        private void playerFfplay_LostFocus(object sender, RoutedEventArgs e)
+        {
+            runFocusCommand(((ViewModelLocator)DataContext).PlayerViewModel.LostFocusPlayerExeCommand, sender);
         }
 
         private void startAllButton_Click(object sender, RoutedEventArgs e)

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
+using Microsoft.Win32;
 
 namespace MelvoRio
 {
@@ -16,6 +17,157 @@ namespace MelvoRio
         {
             get { return _processes; }
             set { _processes = value; }
+        }
+
+        private RelayCommand startProcess;
+        public RelayCommand StartProcess
+        {
+            get
+            {
+                return startProcess ??
+                  (startProcess = new RelayCommand(obj =>
+                  {
+                      ProcessModel process = (ProcessModel)obj;
+                      // A manual restart doesn't count toward the switch to the backup process.
+                      if (process.Enable)
+                      {
+                          process.restart(false);
+                      }
+                      else
+                      {
+                          process.start();
+                      }
+                  }));
+            }
+        }
+
+        private RelayCommand stopProcess;
+        public RelayCommand StopProcess
+        {
+            get
+            {
+                return stopProcess ??
+                  (stopProcess = new RelayCommand(obj =>
+                  {
+                      ProcessModel process = (ProcessModel)obj;
+                      if (process.Enable)
+                      {
+                          process.stop();
+                      }
+                  }));
+            }
+        }
+
+        private RelayCommand openProcessBlockCommand;
+        public RelayCommand OpenProcessBlockCommand
+        {
+            get
+            {
+                return openProcessBlockCommand ??
+                  (openProcessBlockCommand = new RelayCommand(obj =>
+                  {
+                      ProcessModel change = (ProcessModel)obj;
+                      change.AdditionalBlockStatus = change.AdditionalBlockStatus == "Collapsed" ? "Visible" : "Collapsed";
+                      // CmdOutput shows 3 lines while collapsed and all of them while visible.
+                      change.OnPropertyChanged("CmdOutput");
+                  }));
+            }
+        }
+
+        private RelayCommand openSettingsBlockCommand;
+        public RelayCommand OpenSettingsBlockCommand
+        {
+            get
+            {
+                return openSettingsBlockCommand ??
+                  (openSettingsBlockCommand = new RelayCommand(obj =>
+                  {
+                      ProcessModel change = (ProcessModel)obj;
+                      change.AdditionalSettingsBlockStatus = change.AdditionalSettingsBlockStatus == "Collapsed" ? "Visible" : "Collapsed";
+                  }));
+            }
+        }
+
+        private RelayCommand selectExeCommand;
+        public RelayCommand SelectExeCommand
+        {
+            get
+            {
+                return selectExeCommand ??
+                  (selectExeCommand = new RelayCommand(obj =>
+                  {
+                      string path = selectFile(exeFilter);
+                      if (path != null)
+                      {
+                          ((ProcessModel)obj).Ffmpeg = path;
+                      }
+                  }));
+            }
+        }
+
+        private RelayCommand selectBackupExeCommand;
+        public RelayCommand SelectBackupExeCommand
+        {
+            get
+            {
+                return selectBackupExeCommand ??
+                  (selectBackupExeCommand = new RelayCommand(obj =>
+                  {
+                      string path = selectFile(exeFilter);
+                      if (path != null)
+                      {
+                          ((ProcessModel)obj).BackupFfmpeg = path;
+                      }
+                  }));
+            }
+        }
+
+        private RelayCommand selectConfigCommand;
+        public RelayCommand SelectConfigCommand
+        {
+            get
+            {
+                return selectConfigCommand ??
+                  (selectConfigCommand = new RelayCommand(obj =>
+                  {
+                      string path = selectFile(configFilter);
+                      if (path != null)
+                      {
+                          ((ProcessModel)obj).Config = path;
+                      }
+                  }));
+            }
+        }
+
+        private RelayCommand selectBackupConfigCommand;
+        public RelayCommand SelectBackupConfigCommand
+        {
+            get
+            {
+                return selectBackupConfigCommand ??
+                  (selectBackupConfigCommand = new RelayCommand(obj =>
+                  {
+                      string path = selectFile(configFilter);
+                      if (path != null)
+                      {
+                          ((ProcessModel)obj).BackupConfig = path;
+                      }
+                  }));
+            }
+        }
+
+        private const string exeFilter = "Exe Files (.exe)|*.exe";
+        private const string configFilter = "All Files (*.*)|*.*";
+
+        /// <summary>
+        /// Returns the picked file, or null when the dialog is cancelled, so the path is kept.
+        /// </summary>
+        private static string selectFile(string filter)
+        {
+            OpenFileDialog dlg = new OpenFileDialog();
+            dlg.Filter = filter;
+            dlg.FilterIndex = 1;
+            return dlg.ShowDialog() == true ? dlg.FileName : null;
         }
 
         public ProcessViewModel()
