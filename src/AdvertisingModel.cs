@@ -68,7 +68,7 @@ namespace MelvoRio
             {
                 value = value.Trim();
                 textAdvertisingTitle = value;
-                OnPropertyChanged("textAdvertisingTitle");
+                OnPropertyChanged("TextAdvertisingTitle");
             }
         }
         public string TextAdvertisingBackground

@@ -136,8 +136,9 @@ namespace MelvoRio
         //Полный переконект приложения
         public static void Restart()
         {
-            // Starts the new process before exiting this one. The single-instance mutex is still
-            // held while it starts.
+            // The single-instance mutex is closed first, so the new process doesn't take itself
+            // for a duplicate.
+            sameAppMutex.Close();
             Process.Start(Process.GetCurrentProcess().MainModule.FileName);
             Environment.Exit(0);
         }
@@ -190,13 +191,20 @@ namespace MelvoRio
         /// <returns></returns>
         private static string getMyPublicIP()
         {
-            // Blocking network call with no catch. Failure or a response that is not an IP address
-            // throws out of sendEmailMessage before the mail is built.
-            string externalip = new WebClient().DownloadString("http://icanhazip.com");
-            externalip = externalip.Replace("\\r\\n", "").Replace("\\n", "").Trim();
+            // Blocking network call. A failure or a response that is not an IP address gives the
+            // same text as getOSversion, so the mail is still sent.
+            try
+            {
+                string externalip = new WebClient().DownloadString("http://icanhazip.com");
+                externalip = externalip.Replace("\\r\\n", "").Replace("\\n", "").Trim();
 
-            IPAddress ipExt =  IPAddress.Parse(externalip);
-            return ipExt.ToString();
+                IPAddress ipExt =  IPAddress.Parse(externalip);
+                return ipExt.ToString();
+            }
+            catch (Exception)
+            {
+                return "не определено";
+            }
         }
 
         /// <summary>

@@ -193,7 +193,7 @@ namespace MelvoRio
                 Copy(Environment.CurrentDirectory + "\\EC\\", "C:\\EC\\");
             }
 
-            if (!File.Exists("C:\\EC\\nginx\\nginx.exe"))
+            if (!File.Exists("C:\\nginx\\nginx.exe"))
             {
                 Copy(Environment.CurrentDirectory + "\\nginx", "C:\\nginx");
             }
@@ -257,11 +257,11 @@ namespace MelvoRio
                     try
                     {
                         List<StreamWriterModel> swriters = StreamWriterViewModel.StreamWriter;
-                        if (swriters.Count > 0)
+                        // Every writer is stopped. The player and RTMP lists below hold one
+                        // entry at most; an empty list is skipped.
+                        for (int i = 0; i < swriters.Count; i++)
                         {
-                            // Only the first entry of each of these lists is stopped. An empty
-                            // list is skipped.
-                            swriters[0].stop(true);
+                            swriters[i].stop(true);
                         }
                     }
                     catch (Exception ex)

@@ -529,9 +529,9 @@ namespace MelvoRio
             // before ffplay parses the quotes.
             String quotedInput = EscapeForCmd(QuoteArgument(streamInput));
             String playerArguments = "-noborder -x " + playerWidht + " -y " + playerHeight + " -window_title LantaNix_Player " + quotedInput;
-            // When audio is unmuted, the preview drops its own audio with -an. The player stays
-            // silent in both states and only the meter's audio source changes.
-            if (!this.mutePlayer)
+            // When muted, the preview drops its own audio with -an. The level bar is silent in
+            // both states.
+            if (this.mutePlayer)
             {
                 playerArguments = "-noborder -an -x " + playerWidht + " -y " + playerHeight + " -window_title LantaNix_Player " + quotedInput;
             } 
@@ -720,6 +720,11 @@ namespace MelvoRio
                     this.checkStartedProcessTimer.Stop();
                     this.checkStartedProcessTimer = null;
                 }
+                if (this.setWindowPlayerIndicatorTimer != null)
+                {
+                    this.setWindowPlayerIndicatorTimer.Stop();
+                    this.setWindowPlayerIndicatorTimer = null;
+                }
 
                 if (this.playerProcess != null)
                 {
@@ -807,7 +812,7 @@ namespace MelvoRio
             DispatcherTimer dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Tick += new EventHandler((object s, EventArgs e) =>
             {
-                this.checkProcess(0);
+                this.checkProcess(-1);
             });
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 500);
             dispatcherTimer.IsEnabled = true;
@@ -819,8 +824,8 @@ namespace MelvoRio
 
         /// <summary>
         /// Runs every 500 ms. Process.GetProcessById throws once a PID has exited, and the throw is
-        /// what triggers a restart. The streamIndex argument passed in is 0, which restart then
-        /// replaces with the current stream when one is playing.
+        /// what triggers a restart. The timer passes -1, which restart then replaces with the
+        /// current stream when one is playing.
         /// </summary>
         public void checkProcess(int streamIndex)
         {

@@ -124,9 +124,7 @@ namespace MelvoRio
                      }
                      else
                      {
-                        // Unlike the other defaults, a cancelled player pick falls back to a path
-                        // under the current working directory.
-                        change.Ffplay = Environment.CurrentDirectory + @"\ffmpeg\ffplay.exe";
+                        change.Ffplay = @"C:\EC\ffmpeg\ffplay.exe";
                      }
                   }));
             }

@@ -63,6 +63,9 @@ namespace MelvoRio
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
                     FileName = "C:\\nginx\\nginx.exe",
+                    // nginx takes its current directory as prefix, for conf\nginx.conf and its
+                    // pid file.
+                    WorkingDirectory = "C:\\nginx",
                     Arguments = "",
                     UseShellExecute = false,                  
                     CreateNoWindow = true,
@@ -126,6 +129,7 @@ namespace MelvoRio
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
                     FileName = "C:\\nginx\\nginx.exe",
+                    WorkingDirectory = "C:\\nginx",
                     Arguments = " -s stop",
                     UseShellExecute = false,
                     CreateNoWindow = true,

@@ -291,8 +291,8 @@ namespace MelvoRio
                     }   
                 }
 
-                // If the dialog is cancelled, content stays empty and nothing is written, but the
-                // alert below still shows.
+                // If the dialog is cancelled, content stays empty: nothing is written and no alert
+                // shows.
                 if (!string.IsNullOrEmpty(content))
                 {
                     FileInfo fileInfo = new FileInfo(configPath);
@@ -300,9 +300,9 @@ namespace MelvoRio
                     // never saved.
                     fileInfo.Directory.Create();
                     File.WriteAllText(configPath, content);            
-                }
 
-                MessageBox.Show(FindResource("settingsSaveAlert").ToString());
+                    MessageBox.Show(FindResource("settingsSaveAlert").ToString());
+                }
             }
             catch (Exception exc)
             {

@@ -325,7 +325,8 @@ namespace MelvoRio
                     process = p;
 
                     // Ten seconds after launch, confirm the process still exists before starting
-                    // the 500 ms error checker and reporting "started".
+                    // the 500 ms error checker and the hourly restart and archive timer, and
+                    // reporting "started".
                     checkStartedProcessTimer = new DispatcherTimer();
                     checkStartedProcessTimer.Tick += new EventHandler((ss, ev) =>
                     {
@@ -336,6 +337,12 @@ namespace MelvoRio
                             // which is the failure path here.
                             Process.GetProcessById(process.Id);
                             createErrorCheckerTimer();
+                            // One hourly restart and archive timer a writer: across a restart the
+                            // first one still runs.
+                            if (streamWriterTimer == null || !streamWriterTimer.IsEnabled)
+                            {
+                                createStreamWriterTimer();
+                            }
                             status.changeStatus("started");
                             OnPropertyChanged("Status");
                         }
@@ -472,23 +479,31 @@ namespace MelvoRio
                     // Stops further ticks, but this tick still runs the cleanup below.
                     streamWriterTimer.Stop();
                 }
-                // Scans every subfolder, so any file under the record folder, not only recordings,
-                // is deleted once older than the depth. Throws if the folder is empty or missing.
-                DirectoryInfo di = new DirectoryInfo(recordFolder);
-                foreach (FileInfo file in di.GetFiles("*", SearchOption.AllDirectories))
+                // Scans every subfolder for the recordings that start() writes (rec_*.ts), so no
+                // other file under the record folder is deleted. A record folder that is empty or
+                // missing is logged.
+                try
                 {
-                    if (DateTime.UtcNow - file.CreationTimeUtc > TimeSpan.FromDays(this.archiveDeepDays))
+                    DirectoryInfo di = new DirectoryInfo(recordFolder);
+                    foreach (FileInfo file in di.GetFiles("rec_*.ts", SearchOption.AllDirectories))
                     {
-                        try
+                        if (DateTime.UtcNow - file.CreationTimeUtc > TimeSpan.FromDays(this.archiveDeepDays))
                         {
-                            File.Delete(file.FullName);
-                            App.Logs.add("INFO", "StreamWriter", "Remove old video file: " + file.FullName);
-                        }
-                        catch (Exception efile)
-                        {
-                            App.Logs.add("ERROR", "StreamWriter", "Delete video file error: " + efile);
+                            try
+                            {
+                                File.Delete(file.FullName);
+                                App.Logs.add("INFO", "StreamWriter", "Remove old video file: " + file.FullName);
+                            }
+                            catch (Exception efile)
+                            {
+                                App.Logs.add("ERROR", "StreamWriter", "Delete video file error: " + efile);
+                            }
                         }
                     }
+                }
+                catch (Exception escan)
+                {
+                    App.Logs.add("ERROR", "StreamWriter", "Archive cleaner error: " + escan);
                 }
 
             });

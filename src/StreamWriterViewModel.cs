@@ -130,11 +130,12 @@ namespace MelvoRio
                   {
                      StreamWriterModel change2 = (StreamWriterModel)obj;
                      System.Windows.Forms.FolderBrowserDialog dlg = new System.Windows.Forms.FolderBrowserDialog();
-                     // The dialog result is ignored: on cancel SelectedPath is empty, so the
-                     // record folder is cleared.
-                     dlg.ShowDialog();
-                     String folder = dlg.SelectedPath;
-                     change2.RecordFolder = folder;
+                     // Only OK changes the record folder; a cancelled dialog keeps it.
+                     if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                     {
+                        String folder = dlg.SelectedPath;
+                        change2.RecordFolder = folder;
+                     }
                   }));
             }
         }
@@ -183,8 +184,8 @@ namespace MelvoRio
 
         public StreamWriterViewModel()
         {
-            // The count comes from settings independently of the saved list, so the saved list
-            // must hold at least this many entries, or indexing past its end throws.
+            // The count comes from settings independently of the saved list, so it may exceed
+            // the saved list.
             byte count = Properties.Settings.Default.StreamWriterCount;
             List<StreamWriterModel> streamWriter = new List<StreamWriterModel>();
             List<StreamWriterModel> defaultStreamWriter = Properties.Settings.Default.streamWriters;
@@ -192,9 +193,9 @@ namespace MelvoRio
             int defArchDeepDays = Properties.Settings.Default.defaultArchiveDeepDays;
             for (int i = 0; i < count; i++)
             {
-                // With no saved writers, every slot gets the default path, placeholder name and
-                // default archive depth, with autostart and restart off.
-                if(defaultStreamWriter.Count == 0)
+                // Slots past the saved list get the default path, placeholder name and default
+                // archive depth, with autostart and restart off.
+                if (i >= defaultStreamWriter.Count)
                 {
                     streamWriter.Add(new StreamWriterModel(defFfmpegPath, (string)Application.Current.TryFindResource("processProcessName"), "", defArchDeepDays, "", "", false, false));
                 }
