@@ -80,7 +80,7 @@ namespace MelvoRio
                 errorMessage = e.Exception.ToString();
                 ExceptionWindow err = new ExceptionWindow();
                 err.ShowDialog();
-                Logs.add("CRITICAL ERROR", "App", e.ToString());
+                Logs.add("CRITICAL ERROR", "App", errorMessage);
                 e.Handled = true;
             } 
             catch (Exception exc)

@@ -346,6 +346,8 @@ namespace MelvoRio
 
                 string checkHost = MelvoRio.Properties.Settings.Default.checkHost;
 
+                CultureInfo lang = MelvoRio.Properties.Settings.Default.lang;
+
 
 
                 ObservableCollection<ProcessModel> processes = MelvoRio.Properties.Settings.Default.processes;
@@ -360,9 +362,9 @@ namespace MelvoRio
                 MelvoRio.Properties.Settings.Default.Reset();
 
 
-                // The language is not stored from a local. It is taken from the current UI
-                // culture, so whatever Language was last set to is what gets persisted.
-                MelvoRio.Properties.Settings.Default.lang = Language;
+                // The language is carried over from a local like the others. The Language setter
+                // stores the chosen culture in lang.
+                MelvoRio.Properties.Settings.Default.lang = lang;
                 MelvoRio.Properties.Settings.Default.programAutostart = programAutostart;
                 MelvoRio.Properties.Settings.Default.first_start = first_start;
                 MelvoRio.Properties.Settings.Default.isActiveAdv = isActiveAdv;
@@ -503,6 +505,7 @@ namespace MelvoRio
             set
             {
                 if (value == null) throw new ArgumentNullException("value");
+                MelvoRio.Properties.Settings.Default.lang = value;
                 if (value == System.Threading.Thread.CurrentThread.CurrentUICulture) return;
                 //1. Меняем язык приложения:
                 System.Threading.Thread.CurrentThread.CurrentUICulture = value;

@@ -302,6 +302,10 @@ namespace MelvoRio
                     File.WriteAllText(configPath, content);            
 
                     MessageBox.Show(FindResource("settingsSaveAlert").ToString());
+
+                    // Closes without saving, so OK's saveSettings does not write the running
+                    // settings over the imported file before the restart.
+                    Close();
                 }
             }
             catch (Exception exc)

@@ -459,13 +459,18 @@ namespace MelvoRio
             streamWriterTimer = new DispatcherTimer();
             streamWriterTimer.Tick += new EventHandler((ss, ev) =>
             {
-                // The restart clears zeroFfmpeg only if the new start happens at minute 0; started
-                // there, it stays false, so later ticks in that minute do not restart again.
+                // The restart at minute 0 starts again with zeroFfmpeg false, so later ticks in that
+                // minute do not restart again. Any other minute sets it again, so the restart comes
+                // at minute 0 of every hour.
                 if (DateTime.Now.Minute == 00 && zeroFfmpeg)
                 {
                     // в minute добавить нужную минуту в которую будет перезапускаться ffmpeg
                     restart();
                     return;
+                }
+                else if (DateTime.Now.Minute != 00)
+                {
+                    zeroFfmpeg = true;
                 }
 
                 //Чистильщик архива
