@@ -184,6 +184,10 @@ namespace MelvoRio
         {
             if (config["banners"] != null && config["banners"].Count() > 0)
             {
+                foreach (Image image in bannerAdvertisingImages)
+                {
+                    if (image != null) image.Dispose();
+                }
                 bannerAdvertisingImages.Clear();
 
                 for (int i = 0; i < config["banners"].Count(); ++i)
@@ -193,7 +197,13 @@ namespace MelvoRio
                     {
                         var url_r = imgServerUrl[activeConfigURLIndex] + url;
                         var img = saveImage(url_r);
-                        if (img != null) bannerAdvertisingImages.Add(img);
+                        bannerAdvertisingImages.Add(img);
+                    }
+                    else
+                    {
+                        // One entry a banner, null where there is no image, so the images stay in
+                        // step with the banners of the config.
+                        bannerAdvertisingImages.Add(null);
                     }
                 }
             }
@@ -204,8 +214,11 @@ namespace MelvoRio
             {
                 using (WebResponse response = WebRequest.Create(url).GetResponse())
                 using (Stream stream = response.GetResponseStream())
+                using (Image image = Image.FromStream(stream))
                 {
-                    return Image.FromStream(stream);
+                    // A copy, because the image read from a stream needs that stream open for as
+                    // long as it lives.
+                    return new Bitmap(image);
                 }
             }
             catch (Exception ex)
@@ -225,26 +238,31 @@ namespace MelvoRio
             App.Logs.add("INFO", "Advertising", "Start show banner ads");
             try
             {
-                if (advertisingConfig["banners"].Count() > 0)
+                bannerAdvertisingItemIndex = 0;
+                if (advertisingConfig["banners"] != null && advertisingConfig["banners"].Count() > 0)
                 {
                     bannerAdvertisingTimer = new DispatcherTimer();
                     bannerAdvertisingTimer.Tick += (sender, e) =>
                     {
                         var config = (JObject)advertisingConfig["banners"][bannerAdvertisingItemIndex];
 
-                        using (MemoryStream memory = new MemoryStream())
+                        // A banner without an image is skipped.
+                        if (bannerAdvertisingImages[bannerAdvertisingItemIndex] != null)
                         {
-                            bannerAdvertisingImages[bannerAdvertisingItemIndex].Save(memory, System.Drawing.Imaging.ImageFormat.Bmp);
-                            memory.Seek(0, SeekOrigin.Begin);
-                            BitmapImage bitmapImage = new BitmapImage();
-                            bitmapImage.BeginInit();
-                            bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-                            bitmapImage.StreamSource = memory;
-                            bitmapImage.EndInit();
+                            using (MemoryStream memory = new MemoryStream())
+                            {
+                                bannerAdvertisingImages[bannerAdvertisingItemIndex].Save(memory, System.Drawing.Imaging.ImageFormat.Bmp);
+                                memory.Seek(0, SeekOrigin.Begin);
+                                BitmapImage bitmapImage = new BitmapImage();
+                                bitmapImage.BeginInit();
+                                bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                                bitmapImage.StreamSource = memory;
+                                bitmapImage.EndInit();
 
-                            BannerAdvertisingImageURL = bitmapImage;
-                            BannerAdvertisingHref = webHref((string)config["href"]);
-                            bannerAdvertisingTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)config["timer"]);
+                                BannerAdvertisingImageURL = bitmapImage;
+                                BannerAdvertisingHref = webHref((string)config["href"]);
+                                bannerAdvertisingTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)config["timer"]);
+                            }
                         }
 
                         if (bannerAdvertisingItemIndex < advertisingConfig["banners"].Count() - 1) bannerAdvertisingItemIndex++;
@@ -266,7 +284,8 @@ namespace MelvoRio
             App.Logs.add("INFO", "Advertising", "Start show text ads");
             try
             {
-                if (advertisingConfig["ticker"].Count() > 0)
+                textAdvertisingItemIndex = 0;
+                if (advertisingConfig["ticker"] != null && advertisingConfig["ticker"].Count() > 0)
                 {
                     textAdvertisingTimer = new DispatcherTimer();
                     textAdvertisingTimer.Tick += (sender, e) =>
@@ -359,7 +378,7 @@ namespace MelvoRio
         {
             try
             {
-                var httpClient = new HttpClient();
+                using (var httpClient = new HttpClient())
                 using (var result = await httpClient.GetAsync(url))
                 {
                     return await result.Content.ReadAsStringAsync();

@@ -195,11 +195,14 @@ namespace MelvoRio
             // same text as getOSversion, so the mail is still sent.
             try
             {
-                string externalip = new WebClient().DownloadString("http://icanhazip.com");
-                externalip = externalip.Replace("\\r\\n", "").Replace("\\n", "").Trim();
+                using (WebClient webClient = new WebClient())
+                {
+                    string externalip = webClient.DownloadString("http://icanhazip.com");
+                    externalip = externalip.Replace("\\r\\n", "").Replace("\\n", "").Trim();
 
-                IPAddress ipExt =  IPAddress.Parse(externalip);
-                return ipExt.ToString();
+                    IPAddress ipExt =  IPAddress.Parse(externalip);
+                    return ipExt.ToString();
+                }
             }
             catch (Exception)
             {
@@ -245,6 +248,11 @@ namespace MelvoRio
             {
                 // A send failure is shown to the user rather than logged.
                 MessageBox.Show(exception.ToString());
+            }
+            finally
+            {
+                mail.Dispose();
+                smtpClient.Dispose();
             }
         }
         #endregion App Functions

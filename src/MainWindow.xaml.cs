@@ -54,8 +54,9 @@ namespace MelvoRio
         }
 
         /// <summary>
-        /// Recursive copy that overwrites existing files. An exception stops copying at that level
-        /// and is logged, but parent calls go on with their remaining subfolders.
+        /// Recursive copy of the files that the target lacks; files already there are kept. An
+        /// exception stops copying at that level and is logged, but parent calls go on with their
+        /// remaining subfolders.
         /// </summary>
         public static void CopyAll(DirectoryInfo source, DirectoryInfo target)//копировать все файлы из одной папки в дргугую
         {
@@ -66,7 +67,10 @@ namespace MelvoRio
                 // Copy each file into the new directory.
                 foreach (FileInfo fi in source.GetFiles())
                 {
-                    fi.CopyTo(Path.Combine(target.FullName, fi.Name), true);
+                    if (!File.Exists(Path.Combine(target.FullName, fi.Name)))
+                    {
+                        fi.CopyTo(Path.Combine(target.FullName, fi.Name), true);
+                    }
                 }
 
                 // Copy each subdirectory using recursion.
@@ -91,6 +95,9 @@ namespace MelvoRio
             try
             {
                 JObject obj = JObject.Parse(File.ReadAllText("C:\\EC\\db.json"));
+                // An id is written to db.json after its process has started, so a process that
+                // started after the file's last write is another program that got the id since.
+                DateTime dbWriteTime = File.GetLastWriteTime("C:\\EC\\db.json");
 
                 JArray pids = (JArray)obj["oldPids"];
 
@@ -98,10 +105,21 @@ namespace MelvoRio
                 {
                     int pid = (int)pids[i];
                     // An id of 0 is skipped. An id that no longer exists is skipped too, so only
-                    // running processes are killed.
-                    if (pid != 0 && App.ProcessExists(pid))
+                    // running processes are killed. A failed kill is logged and the rest go on.
+                    try
                     {
-                        Process.GetProcessById(pid).Kill();
+                        if (pid != 0 && App.ProcessExists(pid))
+                        {
+                            Process process = Process.GetProcessById(pid);
+                            if (process.StartTime <= dbWriteTime)
+                            {
+                                process.Kill();
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        App.Logs.add("ERROR", "App", "Can`t kill old process " + pid + ": " + ex);
                     }
                 }
 
@@ -177,8 +195,8 @@ namespace MelvoRio
 
 
         /// <summary>
-        /// Creates C:\EC if needed. If any expected file is missing, the bundled EC folder next to
-        /// the executable is copied over, and existing files are overwritten.
+        /// Creates C:\EC if needed. If any expected file is missing, the files of the bundled EC
+        /// folder next to the executable that C:\EC lacks are copied; existing files are kept.
         /// </summary>
         private void checkAndMoveECFolder()
         {

@@ -27,8 +27,10 @@ namespace MelvoRio
             // number before any KeyUp or Save handler reads it.
             displayConfiguration();
 
-            // Subscribe to the event that is triggered when the app culture changes
+            // Subscribe to the event that is triggered when the app culture changes, until the
+            // dialog closes
             MainWindow.LanguageChanged += LanguageChanged;
+            Closed += (sender, e) => MainWindow.LanguageChanged -= LanguageChanged;
 
             // Tag Strings
             var cultureInfo = MainWindow.Language;
@@ -91,25 +93,26 @@ namespace MelvoRio
 
 
         /// <summary>
-        /// Copies every control into the stored settings and then persists them. Convert.ToByte and
-        /// Convert.ToInt32 throw on empty text or out-of-range values, e.g. "300" for a byte field.
-        /// That throw would stop the save part-way, with the earlier fields already assigned.
+        /// Copies every control into the stored settings and then persists them. The count fields
+        /// fall back to a number when they lose focus; a ping field that holds no number keeps its
+        /// stored value.
         /// </summary>
         private void saveSettingsButton_Click(object sender, RoutedEventArgs e)
         {
+            int number;
             MelvoRio.Properties.Settings.Default.programAutostart = settingsAutostartProgram.IsChecked.Value;
             MelvoRio.Properties.Settings.Default.isActiveAdv = settingsStructureAdv.IsChecked.Value;
             MelvoRio.Properties.Settings.Default.isActivePlayer = settingsStructurePlayer.IsChecked.Value;
             MelvoRio.Properties.Settings.Default.isActiveRTMP = settingsStructureRTMP.IsChecked.Value;
             MelvoRio.Properties.Settings.Default.StreamWriterCount = Convert.ToByte(settingsStructureStreamRecorderNumber.Text);
             MelvoRio.Properties.Settings.Default.processCount = Convert.ToByte(settingsStructureProcessNumber.Text);
-            MelvoRio.Properties.Settings.Default.maxPingTime1 = Convert.ToInt32(maxPingTime1.Text);
-            MelvoRio.Properties.Settings.Default.maxPingTime2 = Convert.ToInt32(maxPingTime2.Text);
-            MelvoRio.Properties.Settings.Default.deltaPing1 = Convert.ToInt32(deltaPing1.Text);
-            MelvoRio.Properties.Settings.Default.deltaPing2 = Convert.ToInt32(deltaPing2.Text);
-            MelvoRio.Properties.Settings.Default.avgDeltaPingTime1 = Convert.ToInt32(avgDeltaPingTime1.Text);
-            MelvoRio.Properties.Settings.Default.avgDeltaPingTime2 = Convert.ToInt32(avgDeltaPingTime2.Text);
-            MelvoRio.Properties.Settings.Default.losePingPercent = Convert.ToInt32(losePingPercent.Text);
+            MelvoRio.Properties.Settings.Default.maxPingTime1 = int.TryParse(maxPingTime1.Text, out number) ? number : MelvoRio.Properties.Settings.Default.maxPingTime1;
+            MelvoRio.Properties.Settings.Default.maxPingTime2 = int.TryParse(maxPingTime2.Text, out number) ? number : MelvoRio.Properties.Settings.Default.maxPingTime2;
+            MelvoRio.Properties.Settings.Default.deltaPing1 = int.TryParse(deltaPing1.Text, out number) ? number : MelvoRio.Properties.Settings.Default.deltaPing1;
+            MelvoRio.Properties.Settings.Default.deltaPing2 = int.TryParse(deltaPing2.Text, out number) ? number : MelvoRio.Properties.Settings.Default.deltaPing2;
+            MelvoRio.Properties.Settings.Default.avgDeltaPingTime1 = int.TryParse(avgDeltaPingTime1.Text, out number) ? number : MelvoRio.Properties.Settings.Default.avgDeltaPingTime1;
+            MelvoRio.Properties.Settings.Default.avgDeltaPingTime2 = int.TryParse(avgDeltaPingTime2.Text, out number) ? number : MelvoRio.Properties.Settings.Default.avgDeltaPingTime2;
+            MelvoRio.Properties.Settings.Default.losePingPercent = int.TryParse(losePingPercent.Text, out number) ? number : MelvoRio.Properties.Settings.Default.losePingPercent;
             MelvoRio.Properties.Settings.Default.checkHost = checkHost.Text;
 
             // Runs on every save, so the Run registry entry always follows the checkbox, even if
@@ -149,19 +152,21 @@ namespace MelvoRio
             {
                 // Writes the per-user Run key, so autostart applies to the current Windows user
                 // only.
-                RegistryKey rkApp = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-                if (autorun)
+                using (RegistryKey rkApp = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
                 {
-                    string exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                    // The value name must match the one deleted below, or turning autostart off
-                    // leaves the entry behind.
-                    rkApp.SetValue("LantaNix Transcoder", exePath);
-                }
-                else
-                {
-                    // DeleteValue throws if the value does not exist. The catch below logs that as
-                    // an error.
-                    rkApp.DeleteValue("LantaNix Transcoder");
+                    if (autorun)
+                    {
+                        string exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                        // The value name must match the one deleted below, or turning autostart off
+                        // leaves the entry behind.
+                        rkApp.SetValue("LantaNix Transcoder", exePath);
+                    }
+                    else
+                    {
+                        // DeleteValue throws if the value does not exist. The catch below logs that
+                        // as an error.
+                        rkApp.DeleteValue("LantaNix Transcoder");
+                    }
                 }
             }
             catch (Exception exc)
@@ -191,14 +196,15 @@ namespace MelvoRio
 
         /// <summary>
         /// Clamps the process count to 1–25. The field holds a byte, so the "&lt;= 0" test only
-        /// catches 0, which is replaced by 3, not 1. Values over 255 make Convert.ToByte throw
-        /// before the clamp runs.
+        /// catches 0, which is replaced by 3, not 1. Text that is no byte, such as a number over
+        /// 255, counts as too high.
         /// </summary>
         private void settingsStructureProcessNumber_KeyUp(object sender, KeyEventArgs e)
         {
             if (settingsStructureProcessNumber.Text != "")
             {
-                byte process = Convert.ToByte(settingsStructureProcessNumber.Text);
+                byte process;
+                if (!byte.TryParse(settingsStructureProcessNumber.Text, out process)) process = byte.MaxValue;
                 if (process <= 0)
                 {
                     settingsStructureProcessNumber.Text = "3";
@@ -315,14 +321,16 @@ namespace MelvoRio
         }
 
         /// <summary>
-        /// Clamps the stream writer count to at most 2. "writer &lt; 0" can never be true for a
-        /// byte. The licence check below resets the count to 0, the free default.
+        /// Clamps the stream writer count to at most 2; text that is no byte counts as too high.
+        /// "writer &lt; 0" can never be true for a byte. The licence check below resets the count
+        /// to 0, the free default.
         /// </summary>
         private void settingsStructureStreamRecorderNumber_KeyUp(object sender, KeyEventArgs e)
         {
             if (settingsStructureStreamRecorderNumber.Text != "")
             {
-                byte writer = Convert.ToByte(settingsStructureStreamRecorderNumber.Text);
+                byte writer;
+                if (!byte.TryParse(settingsStructureStreamRecorderNumber.Text, out writer)) writer = byte.MaxValue;
                 if (writer < 0)
                 {
                     settingsStructureStreamRecorderNumber.Text = "0";
