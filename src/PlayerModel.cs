@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
@@ -16,7 +17,7 @@ namespace MelvoRio
     /// <summary>
     /// Settings model for the preview player. Process handles, timers and recent output are
     /// NonSerialized, so only configuration and a few UI flags persist, and a deserialized instance
-    /// has no player running.
+    /// has no player running; its status, output and counters are made anew.
     /// </summary>
     [Serializable]
     public class PlayerModel : INotifyPropertyChanged
@@ -99,6 +100,14 @@ namespace MelvoRio
 
         public PlayerModel()
         {
+        }
+
+        [OnDeserialized]
+        private void onDeserialized(StreamingContext context)
+        {
+            status = new ProcessStatus();
+            cmdOutput = new List<string>();
+            errorCounters = new List<int>() { 0, 0, 0, 0, 0, 0, 0 };
         }
 
         public String Name 
@@ -536,8 +545,7 @@ namespace MelvoRio
                 playerArguments = "-noborder -an -x " + playerWidht + " -y " + playerHeight + " -window_title LantaNix_Player " + quotedInput;
             } 
     
-            // A missing ffplay path skips all launching but leaves enable true, so later start
-            // calls return at the guard until stop runs.
+            // A missing ffplay path skips all launching; it is logged and the player stopped.
             if (File.Exists(this.ffplay))
             {
                 Process process = new Process();
@@ -571,18 +579,22 @@ namespace MelvoRio
                     CreateNoWindow = true
                 };
                 // Keeps only the last 3 non-empty ffmpeg stderr lines. checkProcess compares the
-                // final two to detect a frozen stream.
+                // final two to detect a frozen stream. The lines are handed to the dispatcher, so
+                // the list is only touched on the UI thread, where checkProcess reads it.
                 processBar.ErrorDataReceived += new DataReceivedEventHandler((object s, DataReceivedEventArgs ee) =>
                 {
                     if (!String.IsNullOrEmpty(ee.Data))
                     {                        
-                        cmdOutput.Add(ee.Data);
-
-                        if (cmdOutput.Count > 3)
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            cmdOutput.RemoveAt(0); 
-                        }                                               
-                        OnPropertyChanged("CmdOutput");
+                            cmdOutput.Add(ee.Data);
+
+                            if (cmdOutput.Count > 3)
+                            {
+                                cmdOutput.RemoveAt(0); 
+                            }                                               
+                            OnPropertyChanged("CmdOutput");
+                        }));
                     }
                 });
                 processBar.StartInfo = startInfoBar;
@@ -647,38 +659,44 @@ namespace MelvoRio
                     // ffmpeg.
                     setWindowPlayerIndicatorTimer.Tick += new EventHandler((object sender, EventArgs e) =>
                     {
-                        ManagementObjectSearcher managementObjSearcher = new ManagementObjectSearcher
-                        ("Select * From Win32_Process Where ParentProcessID=" + playerIndicatorProcess.Id.ToString());
-                        ManagementObjectCollection managementObjCollec = managementObjSearcher.Get();
-                        if (managementObjCollec != null)
+                        using (ManagementObjectSearcher managementObjSearcher = new ManagementObjectSearcher
+                        ("Select * From Win32_Process Where ParentProcessID=" + playerIndicatorProcess.Id.ToString()))
+                        using (ManagementObjectCollection managementObjCollec = managementObjSearcher.Get())
                         {
-                            Process process = new Process();
-                            foreach (ManagementObject managementObj in managementObjCollec)
+                            if (managementObjCollec != null)
                             {
-                                try
+                                Process process = new Process();
+                                foreach (ManagementObject managementObj in managementObjCollec)
                                 {
-                                    int x = Convert.ToInt32(77 * scale);
-                                    int y = Convert.ToInt32((560 - Convert.ToInt32(App.VerticalOffest)) * scale);
-                                    int width = Convert.ToInt32(320.0 * scale);
-                                    int height = Convert.ToInt32(25.0 * scale);
-
-                                    process = System.Diagnostics.Process.GetProcessById(Convert.ToInt32(managementObj["ProcessID"]));
-                                    
-                                    SetParent(process.MainWindowHandle, new WindowInteropHelper(Application.Current.MainWindow).Handle);
-                                    MoveWindow(process.MainWindowHandle, x, y, width, height, true);
-
-                                    // Retries every tick until a child named ffplay with a real
-                                    // window handle is found. The ffmpeg child is moved too, but
-                                    // it has no window.
-                                    if (process.MainWindowHandle.ToString() != "0" && process.ProcessName.IndexOf("ffplay") != -1)
+                                    try
                                     {
-                                        this.playerIndicatorProcess = process;
-                                        setWindowPlayerIndicatorTimer.Stop();                                        
+                                        int x = Convert.ToInt32(77 * scale);
+                                        int y = Convert.ToInt32((560 - Convert.ToInt32(App.VerticalOffest)) * scale);
+                                        int width = Convert.ToInt32(320.0 * scale);
+                                        int height = Convert.ToInt32(25.0 * scale);
+
+                                        process = System.Diagnostics.Process.GetProcessById(Convert.ToInt32(managementObj["ProcessID"]));
+                                    
+                                        SetParent(process.MainWindowHandle, new WindowInteropHelper(Application.Current.MainWindow).Handle);
+                                        MoveWindow(process.MainWindowHandle, x, y, width, height, true);
+
+                                        // Retries every tick until a child named ffplay with a real
+                                        // window handle is found. The ffmpeg child is moved too, but
+                                        // it has no window.
+                                        if (process.MainWindowHandle.ToString() != "0" && process.ProcessName.IndexOf("ffplay") != -1)
+                                        {
+                                            this.playerIndicatorProcess = process;
+                                            setWindowPlayerIndicatorTimer.Stop();                                        
+                                        }
+                                        else
+                                        {
+                                            process.Dispose();
+                                        }
                                     }
-                                }
-                                catch (Exception ex)
-                                {
-                                    App.Logs.add("ERROR", "Player", "Move player indicator error: " + ex);
+                                    catch (Exception ex)
+                                    {
+                                        App.Logs.add("ERROR", "Player", "Move player indicator error: " + ex);
+                                    }
                                 }
                             }
                         }
@@ -691,6 +709,11 @@ namespace MelvoRio
                     App.Logs.add("ERROR", "Player", "Start player indicator error: " + e);
                     this.stop();
                 }
+            }
+            else
+            {
+                App.Logs.add("ERROR", "Player", "Ffplay not found: " + this.ffplay);
+                this.stop();
             }
         }
 
@@ -729,12 +752,14 @@ namespace MelvoRio
                 if (this.playerProcess != null)
                 {
                     KillProcessAndChildrens(this.playerProcess.Id);
+                    this.playerProcess.Dispose();
                     this.playerProcess = null;
                 }
 
                 if (this.playerIndicatorProcess != null)
                 {
                     KillProcessAndChildrens(this.playerIndicatorProcess.Id);
+                    this.playerIndicatorProcess.Dispose();
                     this.playerIndicatorProcess = null;
                 }
 
@@ -762,21 +787,22 @@ namespace MelvoRio
         {
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher
-                    ("Select * From Win32_Process Where ParentProcessID=" + pid.ToString());
-                ManagementObjectCollection moc = searcher.Get();                
-                Process proc = Process.GetProcessById(pid);
-
-                if (!proc.HasExited)
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher
+                    ("Select * From Win32_Process Where ParentProcessID=" + pid.ToString()))
+                using (ManagementObjectCollection moc = searcher.Get())
+                using (Process proc = Process.GetProcessById(pid))
                 {
-                    proc.Kill();
-                }
-
-                if (moc != null)
-                {
-                    foreach (ManagementObject mo in moc)
+                    if (!proc.HasExited)
                     {
-                        KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"]));
+                        proc.Kill();
+                    }
+
+                    if (moc != null)
+                    {
+                        foreach (ManagementObject mo in moc)
+                        {
+                            KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"]));
+                        }
                     }
                 }
             }
@@ -862,14 +888,18 @@ namespace MelvoRio
             String lastString = Regex.Replace(cmdOutput[cmdOutput.Count - 1], @"\s+", " ");
             String preLastString = Regex.Replace(cmdOutput[cmdOutput.Count - 2], @"\s+", " ");
             
-            // Player freezes
+            // Player freezes; a changed line ends the run of freeze hits.
             if (lastString == preLastString)
             {
                 App.Logs.add("ERROR", "Player", "Player freezes error, " + this.Name);
                 errorCounters[0]++;
             }
+            else
+            {
+                errorCounters[0] = 0;
+            }
 
-            // With checks every 500 ms, ten freeze hits take at least about 5 seconds before a
+            // With checks every 500 ms, ten freeze hits in a row take about 5 seconds before a
             // restart. All counters are reset at once.
             for (int counterIndex = 0; counterIndex < errorCounters.Count; counterIndex++)
             {

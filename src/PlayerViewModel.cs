@@ -75,13 +75,13 @@ namespace MelvoRio
                      OpenFileDialog dlg = new OpenFileDialog();
                      dlg.Filter = "Exe Files (.exe)|*.exe";
                      dlg.FilterIndex = 1;
-                     // Cancelling the dialog resets the encoder path to the default instead of
-                     // keeping the current value.
+                     // A cancelled pick keeps the current path; only an empty one falls back to
+                     // the default.
                      if (dlg.ShowDialog() == true)
                      {
                         change.Ffmpeg = dlg.FileName;
                      }
-                     else
+                     else if (String.IsNullOrEmpty(change.Ffmpeg))
                      {
                         change.Ffmpeg = @"C:\EC\ffmpeg\ffmpeg.exe";
                      }
@@ -122,7 +122,7 @@ namespace MelvoRio
                      {
                         change.Ffplay = dlg.FileName;
                      }
-                     else
+                     else if (String.IsNullOrEmpty(change.Ffplay))
                      {
                         change.Ffplay = @"C:\EC\ffmpeg\ffplay.exe";
                      }

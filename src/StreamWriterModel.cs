@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Management;
+using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Threading;
 using System.Diagnostics;
@@ -12,8 +13,9 @@ namespace MelvoRio
 {
     /// <summary>
     /// Persisted through the settings store; every runtime field (process, timers, status, output
-    /// buffers) is marked non-serialized, so a deserialized instance has them null and only the
-    /// configuration fields survive.
+    /// buffers) is marked non-serialized, so only the configuration fields survive. A deserialized
+    /// instance gets its status, output buffer, counters and patterns made anew; the process and
+    /// timers stay null until start.
     /// </summary>
     [Serializable]
     public class StreamWriterModel : INotifyPropertyChanged
@@ -92,6 +94,15 @@ namespace MelvoRio
 
         public StreamWriterModel()
         {
+        }
+
+        [OnDeserialized]
+        private void onDeserialized(StreamingContext context)
+        {
+            status = new ProcessStatus();
+            cmdOutput = new List<string>();
+            errorCounters = new List<int>() { 0, 0, 0, 0, 0, 0, 0 };
+            outputErrorPatterns = new string[] { "Non-monotonous DTS", "real-time buffer too full", "PES packet size mismatch", "Past duration", "av_interleaved_write_frame" };
         }
 
         public string Name
@@ -283,8 +294,8 @@ namespace MelvoRio
             // Stream copy into MPEG-TS segments of 3600 seconds, with file names expanded from the
             // current time, e.g. rec_2024-03-05__14-00.ts.
             string arguments = streamType + "-i \"" + safeInputStream + "\" -c copy -flags -global_header -f segment  -segment_format mpegts -segment_time 3600 -strftime 1  " + "\"" + pathDirectory + "\\rec_%Y-%m-%d__%H-%M.ts\"";
-            // If the executable path does not exist nothing is launched, yet enable stays true and
-            // the status stays "starting".
+            // If the executable path does not exist nothing is launched; it is logged and the
+            // writer stopped.
             if (File.Exists(ffmpeg))
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo
@@ -299,18 +310,21 @@ namespace MelvoRio
 
                 Process p = new Process();
                 // The encoder writes its progress to stderr; keep only the newest three lines for
-                // display and freeze checks. This runs on a thread-pool thread, not the
-                // dispatcher.
+                // display and freeze checks. This runs on a thread-pool thread, so each line is
+                // handed to the dispatcher, where the timers and stop() use the list too.
                 p.ErrorDataReceived += (s, ee) =>
                 {
                     if (!String.IsNullOrEmpty(ee.Data))
                     {
-                        cmdOutput.Add(ee.Data);
-                        if (cmdOutput.Count > 3)
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            cmdOutput.RemoveAt(0);
-                        }
-                        OnPropertyChanged("CmdOutput");
+                            cmdOutput.Add(ee.Data);
+                            if (cmdOutput.Count > 3)
+                            {
+                                cmdOutput.RemoveAt(0);
+                            }
+                            OnPropertyChanged("CmdOutput");
+                        }));
                     }
                 };
                 p.StartInfo = startInfo;
@@ -370,7 +384,11 @@ namespace MelvoRio
                     stop();
                 }
             }
-                
+            else
+            {
+                App.Logs.add("ERROR", "StreamWriter", "Ffmpeg not found: " + ffmpeg);
+                stop();
+            }
         }
 
         /// <summary>
@@ -402,6 +420,7 @@ namespace MelvoRio
             {
                 // Kills the whole tree rooted at the encoder, found by parent process id over WMI.
                 KillProcessAndChildrens(process.Id);
+                process.Dispose();
                 process = null;
             }
             if (showStatus)
@@ -420,19 +439,21 @@ namespace MelvoRio
         {
             try
             {
-                ManagementObjectSearcher processSearcher = new ManagementObjectSearcher
-                  ("Select * From Win32_Process Where ParentProcessID=" + pid);
-                ManagementObjectCollection processCollection = processSearcher.Get();
-                Process proc = Process.GetProcessById(pid);
-                if (!proc.HasExited)
+                using (ManagementObjectSearcher processSearcher = new ManagementObjectSearcher
+                  ("Select * From Win32_Process Where ParentProcessID=" + pid))
+                using (ManagementObjectCollection processCollection = processSearcher.Get())
+                using (Process proc = Process.GetProcessById(pid))
                 {
-                    proc.Kill();
-                }
-                if (processCollection != null)
-                {
-                    foreach (ManagementObject mo in processCollection)
+                    if (!proc.HasExited)
                     {
-                        KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"]));
+                        proc.Kill();
+                    }
+                    if (processCollection != null)
+                    {
+                        foreach (ManagementObject mo in processCollection)
+                        {
+                            KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"]));
+                        }
                     }
                 }
             }
@@ -573,11 +594,16 @@ namespace MelvoRio
                 prevLine = Regex.Replace(cmdOutput[cmdOutput.Count - 2], @"\s+", " ");
             }
             // Identical consecutive lines mean the progress output stopped changing. Each 500 ms
-            // tick counts again, so an unchanged buffer reaches 10 in about 5 seconds.
+            // tick counts again, so an unchanged buffer reaches 10 in about 5 seconds; a changed
+            // line ends the run.
             if (line == prevLine) {
                 App.Logs.add("ERROR", "StreamWriter", "Process freezes error");
                 line1 = errorCounters[0];
                 errorCounters[0] = line1+1;
+            }
+            else
+            {
+                errorCounters[0] = 0;
             }
 
             for (int j = 0; j < outputErrorPatterns.Length; j++)

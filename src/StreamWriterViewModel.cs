@@ -108,11 +108,13 @@ namespace MelvoRio
                      OpenFileDialog dlg = new OpenFileDialog();
                      dlg.Filter = "Exe Files (.exe)|*.exe";
                      dlg.FilterIndex = 1;
+                     // A cancelled pick keeps the current path; only an empty one falls back to
+                     // the default.
                      if (dlg.ShowDialog() == true)
                      {
                         change.Ffmpeg = dlg.FileName;
                      }
-                     else
+                     else if (String.IsNullOrEmpty(change.Ffmpeg))
                      {
                         change.Ffmpeg = @"C:\EC\ffmpeg\ffmpeg.exe";
                      }
