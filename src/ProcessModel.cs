@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Runtime.CompilerServices;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -55,6 +56,10 @@ namespace MelvoRio
         [NonSerialized]
         private DispatcherTimer checkFreezesTimer;
         [NonSerialized]
+        private DispatcherTimer delayCreateErrorTimer;
+        [NonSerialized]
+        private DispatcherTimer delayCreateFreezesTimer;
+        [NonSerialized]
         private List<string> cmdOutput = new List<string>();
         [NonSerialized]
         private string prevCmdOutput = "";
@@ -88,6 +93,16 @@ namespace MelvoRio
             {
                 start();
             }
+        }
+
+        [OnDeserialized]
+        private void onDeserialized(StreamingContext context)
+        {
+            status = new ProcessStatus();
+            cmdOutput = new List<string>();
+            prevCmdOutput = "";
+            errorCounters = new List<int>() { 0, 0, 0, 0, 0, 0, 0, 0 };
+            outputErrorPatterns = new string[] { "Non-monotonous DTS", "real-time buffer too full", "PES packet size mismatch", "Past duration", "av_interleaved_write_frame" };
         }
 
         public string Name { get { return name; } set { value = value.Trim(); name = value; OnPropertyChanged("Name"); } }
@@ -194,8 +209,11 @@ namespace MelvoRio
                     }
                     catch (Exception e)
                     {
+                        // Stopped, not restarted: a restart would read the same config and fail
+                        // again, over and over.
                         App.Logs.add("ERROR", "Process", "Can`t decrypt config: " + e + ", " +Name);                      
-                        restart();
+                        stop();
+                        return;
                     }
                 }
             }
@@ -207,26 +225,34 @@ namespace MelvoRio
             if (File.Exists(currentConfigPath))
             {
                 Process cmdProcess = new Process();
+                // ffmpeg is run itself with the config text as its arguments, so no shell reads
+                // that text. The text is trimmed, as a line break at its end would be kept in the
+                // last argument.
                 ProcessStartInfo cmdStartInfo = new ProcessStartInfo()
                 {
 
-                    FileName = "cmd.exe",
-                    Arguments = "/C " + currentConfigPath + " " + configPath,
+                    FileName = currentConfigPath,
+                    Arguments = configPath?.Trim(),
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     CreateNoWindow = true
                 };
+                // Each stderr line is handed to the dispatcher, so the output list is only used on
+                // the UI thread, where the check timers and CmdOutput read it.
                 cmdProcess.ErrorDataReceived += new DataReceivedEventHandler((s, ee) =>
                    {
                        if (!string.IsNullOrEmpty(ee.Data))
                        {
-                           cmdOutput.Add(ee.Data);
-                           if (cmdOutput.Count > 15)
+                           Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                            {
-                               cmdOutput.RemoveAt(0);
-                           }
-                           OnPropertyChanged("CmdOutput");
+                               cmdOutput.Add(ee.Data);
+                               if (cmdOutput.Count > 15)
+                               {
+                                   cmdOutput.RemoveAt(0);
+                               }
+                               OnPropertyChanged("CmdOutput");
+                           }));
                        }
                    });
                 cmdProcess.StartInfo = cmdStartInfo;
@@ -292,6 +318,11 @@ namespace MelvoRio
                     }
                 }
             }
+            else
+            {
+                App.Logs.add("ERROR", "Process", "Ffmpeg not found: " + currentConfigPath + ", " + Name);
+                stop();
+            }
         }
 
 
@@ -320,6 +351,16 @@ namespace MelvoRio
                 checkFreezesTimer.Stop();
                 checkFreezesTimer = null;
             }
+            if (delayCreateErrorTimer != null)
+            {
+                delayCreateErrorTimer.Stop();
+                delayCreateErrorTimer = null;
+            }
+            if (delayCreateFreezesTimer != null)
+            {
+                delayCreateFreezesTimer.Stop();
+                delayCreateFreezesTimer = null;
+            }
 
 
             if (process != null)
@@ -344,6 +385,7 @@ namespace MelvoRio
                 }
                 
                 KillProcessAndChildrens(process.Id);
+                process.Dispose();
                 process = null;
             }
 
@@ -357,17 +399,19 @@ namespace MelvoRio
         {
             try
             {
-                ManagementObjectSearcher processSearcher = new ManagementObjectSearcher
-                  ("Select * From Win32_Process Where ParentProcessID=" + pid);
-                ManagementObjectCollection processCollection = processSearcher.Get();
-                Process proc = Process.GetProcessById(pid);
-                if (!proc.HasExited) proc.Kill();
-
-                if (processCollection != null)
+                using (ManagementObjectSearcher processSearcher = new ManagementObjectSearcher
+                  ("Select * From Win32_Process Where ParentProcessID=" + pid))
+                using (ManagementObjectCollection processCollection = processSearcher.Get())
+                using (Process proc = Process.GetProcessById(pid))
                 {
-                    foreach (ManagementObject mo in processCollection)
+                    if (!proc.HasExited) proc.Kill();
+
+                    if (processCollection != null)
                     {
-                        KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"])); //kill child processes(also kills childrens of childrens etc.)
+                        foreach (ManagementObject mo in processCollection)
+                        {
+                            KillProcessAndChildrens(Convert.ToInt32(mo["ProcessID"])); //kill child processes(also kills childrens of childrens etc.)
+                        }
                     }
                 }
             }
@@ -402,7 +446,8 @@ namespace MelvoRio
         }
         public void createCheckerTimer()
         {
-            DispatcherTimer delayCreateErrorTimer = new DispatcherTimer();
+            // The delay timers are kept, so that stop can cancel them before they fire.
+            delayCreateErrorTimer = new DispatcherTimer();
             delayCreateErrorTimer.Tick += new EventHandler((ss, ev) =>
             {
                 delayCreateErrorTimer.Stop();
@@ -430,7 +475,7 @@ namespace MelvoRio
             delayCreateErrorTimer.IsEnabled = true;
             if (сheckFreezes)
             {
-                DispatcherTimer delayCreateFreezesTimer = new DispatcherTimer();
+                delayCreateFreezesTimer = new DispatcherTimer();
                 delayCreateFreezesTimer.Tick += new EventHandler((ss, ev) =>
                 {
                     delayCreateFreezesTimer.Stop();
@@ -496,9 +541,9 @@ namespace MelvoRio
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                App.Logs.add("ERROR", "Process", "Check process freezes error: " + e + ", " + Name);
             }
         }
         public void checkProcess()
@@ -566,9 +611,10 @@ namespace MelvoRio
                     }
 
                 }
+                // Index 2, the missing-output count, belongs to checkFreezes and its freeze limit.
                 for (int i = 1; i < errorCounters.Count; i++)
                 {
-                    if (i > 1 && errorCounters[i] >= processErrorLimit || (i == 1 && errorCounters[i] >= processMinFPSLimit))
+                    if (i > 2 && errorCounters[i] >= processErrorLimit || (i == 1 && errorCounters[i] >= processMinFPSLimit))
                     {                        
                         if (isRestart)
                         {

@@ -34,6 +34,7 @@ namespace MelvoRio
             else
             {
                 color = "#FFCA2B2A";
+                state = "stop";
             }
             bgStatusColor = color;
         }

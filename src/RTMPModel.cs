@@ -19,6 +19,8 @@ namespace MelvoRio
         [NonSerialized]
         private DispatcherTimer errorTimer;
         [NonSerialized]
+        private DispatcherTimer startProcessDelayTimer;
+        [NonSerialized]
         private Process process;
         private Boolean enable = false;
 
@@ -75,12 +77,13 @@ namespace MelvoRio
 
                 App.Logs.add("INFO", "RTMP", "Start RTMP module");
 
+                if (this.process != null) this.process.Dispose();
                 this.process = process;
                 this.enable = true;
 
                 // Waits 1 second before error checking starts and before the status reads
-                // "started", giving nginx time to come up.
-                DispatcherTimer startProcessDelayTimer = new DispatcherTimer();
+                // "started", giving nginx time to come up. stop cancels the wait.
+                startProcessDelayTimer = new DispatcherTimer();
                 startProcessDelayTimer.Tick += new EventHandler((object s, EventArgs ee) =>
                 {
                     startProcessDelayTimer.Stop();
@@ -94,6 +97,8 @@ namespace MelvoRio
             catch (Exception e)
             {
                 App.Logs.add("ERROR", "RTMP", "RTMP module starting error: " + e);
+                status.changeStatus("stopped");
+                OnPropertyChanged("Status");
             }
         }
 
@@ -122,20 +127,27 @@ namespace MelvoRio
                 this.errorTimer.Stop();
                 this.errorTimer = null;
             }
+            if (this.startProcessDelayTimer != null)
+            {
+                this.startProcessDelayTimer.Stop();
+                this.startProcessDelayTimer = null;
+            }
 
             try
             {
-                Process process = new Process();
-                ProcessStartInfo startInfo = new ProcessStartInfo
+                using (Process process = new Process())
                 {
-                    FileName = "C:\\nginx\\nginx.exe",
-                    WorkingDirectory = "C:\\nginx",
-                    Arguments = " -s stop",
-                    UseShellExecute = false,
-                    CreateNoWindow = true,
-                };
-                process.StartInfo = startInfo;
-                process.Start();
+                    ProcessStartInfo startInfo = new ProcessStartInfo
+                    {
+                        FileName = "C:\\nginx\\nginx.exe",
+                        WorkingDirectory = "C:\\nginx",
+                        Arguments = " -s stop",
+                        UseShellExecute = false,
+                        CreateNoWindow = true,
+                    };
+                    process.StartInfo = startInfo;
+                    process.Start();
+                }
 
                 this.enable = false;
 
@@ -157,21 +169,22 @@ namespace MelvoRio
         {
             try
             {
-                ManagementObjectSearcher processSearcher = new ManagementObjectSearcher
-                    ("Select * From Win32_Process Where ParentProcessID=" + pid.ToString());
-                ManagementObjectCollection processCollection = processSearcher.Get();
-                Process process = Process.GetProcessById(pid);
-
-                if (!process.HasExited)
+                using (ManagementObjectSearcher processSearcher = new ManagementObjectSearcher
+                    ("Select * From Win32_Process Where ParentProcessID=" + pid.ToString()))
+                using (ManagementObjectCollection processCollection = processSearcher.Get())
+                using (Process process = Process.GetProcessById(pid))
                 {
-                    process.Kill();
-                }
-
-                if (processCollection != null)
-                {
-                    foreach (ManagementObject managementObj in processCollection)
+                    if (!process.HasExited)
                     {
-                        KillProcessAndChildrens(Convert.ToInt32(managementObj["ProcessID"]));
+                        process.Kill();
+                    }
+
+                    if (processCollection != null)
+                    {
+                        foreach (ManagementObject managementObj in processCollection)
+                        {
+                            KillProcessAndChildrens(Convert.ToInt32(managementObj["ProcessID"]));
+                        }
                     }
                 }
             }
