@@ -29,8 +29,8 @@ namespace MelvoRio
               {
                  // The command parameter must be a LogsModel; any other type throws an invalid
                  // cast.
-                 LogsModel toggleMute1 = (LogsModel)obj;
-                 toggleMute1.clear();
+                 LogsModel logs = (LogsModel)obj;
+                 logs.clear();
               }));
          }
       }

@@ -228,10 +228,10 @@ namespace MelvoRio
                 return stopProcess ??
                   (stopProcess = new RelayCommand(obj =>
                   {
-                     PlayerModel streamWriter = (PlayerModel)obj;
-                     if (streamWriter.Enable)
+                     PlayerModel player = (PlayerModel)obj;
+                     if (player.Enable)
                      {
-                        streamWriter.stop(true);
+                        player.stop(true);
 
                      }
                   }));
@@ -246,13 +246,13 @@ namespace MelvoRio
                 return toggleMutePlayer ??
                   (toggleMutePlayer = new RelayCommand(obj =>
                   {
-                     PlayerModel toggleMutePlayer = (PlayerModel)obj;
-                     toggleMutePlayer.toggleVolume();
-                     if (toggleMutePlayer.Enable)
+                     PlayerModel player = (PlayerModel)obj;
+                     player.toggleVolume();
+                     if (player.Enable)
                      {
                         // Restarts only if running, so the new volume takes effect; index -1 is
                         // passed instead of a stream number.
-                        toggleMutePlayer.restart(-1);
+                        player.restart(-1);
                      }
                   }));
             }

@@ -50,10 +50,10 @@ namespace MelvoRio
                 return stopProcess ??
                   (stopProcess = new RelayCommand(obj =>
                   {
-                     RTMPModel streamWriter = (RTMPModel)obj;
-                     if (streamWriter.Enable)
+                     RTMPModel rtmp = (RTMPModel)obj;
+                     if (rtmp.Enable)
                      {
-                        streamWriter.stop(true);
+                        rtmp.stop(true);
 
                      }
                   }));

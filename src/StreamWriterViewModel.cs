@@ -130,13 +130,12 @@ namespace MelvoRio
                 return selectRecordFolderCommand ??
                   (selectRecordFolderCommand = new RelayCommand(obj =>
                   {
-                     StreamWriterModel change2 = (StreamWriterModel)obj;
+                     StreamWriterModel change = (StreamWriterModel)obj;
                      System.Windows.Forms.FolderBrowserDialog dlg = new System.Windows.Forms.FolderBrowserDialog();
                      // Only OK changes the record folder; a cancelled dialog keeps it.
                      if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                      {
-                        String folder = dlg.SelectedPath;
-                        change2.RecordFolder = folder;
+                        change.RecordFolder = dlg.SelectedPath;
                      }
                   }));
             }
