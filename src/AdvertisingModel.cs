@@ -195,9 +195,7 @@ namespace MelvoRio
                     var url = config["banners"][i]["url"].ToString();
                     if (url != "")
                     {
-                        var url_r = imgServerUrl[activeConfigURLIndex] + url;
-                        var img = saveImage(url_r);
-                        bannerAdvertisingImages.Add(img);
+                        bannerAdvertisingImages.Add(saveImage(imgServerUrl[activeConfigURLIndex] + url));
                     }
                     else
                     {

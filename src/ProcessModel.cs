@@ -179,8 +179,7 @@ namespace MelvoRio
 
         private string readConfigFile(string path)
         {
-            string str = File.ReadAllText(path);
-            return str;
+            return File.ReadAllText(path);
         }
 
         public void start(bool showStatus = true)

@@ -561,7 +561,6 @@ namespace MelvoRio
         {
             string line = null;
             string prevLine = null;
-            int line1;
 
             try
             {
@@ -598,8 +597,7 @@ namespace MelvoRio
             // line ends the run.
             if (line == prevLine) {
                 App.Logs.add("ERROR", "StreamWriter", "Process freezes error");
-                line1 = errorCounters[0];
-                errorCounters[0] = line1+1;
+                errorCounters[0]++;
             }
             else
             {
@@ -612,10 +610,8 @@ namespace MelvoRio
                 if (line.IndexOf(p) != -1)
                 {
                     App.Logs.add("ERROR", "StreamWriter", "Process output error");
-                    int line2;
                     // Pattern j maps to counter j+2, so the five patterns fill indexes 2 to 6.
-                    line2 = errorCounters[j+2];
-                    errorCounters[j+2] = line2+1;
+                    errorCounters[j+2]++;
                 }
             }
             for (int i = 0; i < errorCounters.Count; i++)
