@@ -552,7 +552,7 @@ namespace MelvoRio
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
-                    Arguments = "/C " + EscapeForCmd(this.ffplay) + " -left " + (mainWindowX + 67) + " -top " + (mainWindowY + 358 - Convert.ToInt32(0)) + " " + playerArguments,
+                    Arguments = "/C " + EscapeForCmd(this.ffplay) + " -left " + (mainWindowX + 67) + " -top " + (mainWindowY + 358) + " " + playerArguments,
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
@@ -562,7 +562,7 @@ namespace MelvoRio
 
                 int barHeight = Convert.ToInt32(10.0 * scale);
                 int positionBarX = Convert.ToInt32(67.0 * scale);
-                int positionBarY = Convert.ToInt32((mainWindowY + 513 - Convert.ToInt32(0)) * scale);
+                int positionBarY = Convert.ToInt32((mainWindowY + 513) * scale);
 
                 Process processBar = new Process();                
                 // ffmpeg turns the input audio into a red showvolume bar video, encodes it as NUT

@@ -257,7 +257,7 @@ namespace MelvoRio
                     var fileDialog = new SaveFileDialog
                     {
                         Title = "Save an config File",
-                        FileName = Path.GetFileName("user.config")
+                        FileName = "user.config"
                     };
 
                     if (fileDialog.ShowDialog() == true)
