@@ -622,10 +622,9 @@ namespace MelvoRio
                                                                                          
                             int x = Convert.ToInt32(77 * scale);
                             int y = Convert.ToInt32((380 - Convert.ToInt32(App.VerticalOffest)) * scale);
-                            int height = Convert.ToInt32(180.0 * scale);
                             
                             SetParent(windowHandle, new WindowInteropHelper(Application.Current.MainWindow).Handle);
-                            MoveWindow(windowHandle, x, y, playerWidht, height, true);
+                            MoveWindow(windowHandle, x, y, playerWidht, playerHeight, true);
 
                             status.changeStatus("started");
                             OnPropertyChanged("Status");
@@ -672,13 +671,12 @@ namespace MelvoRio
                                     {
                                         int x = Convert.ToInt32(77 * scale);
                                         int y = Convert.ToInt32((560 - Convert.ToInt32(App.VerticalOffest)) * scale);
-                                        int width = Convert.ToInt32(320.0 * scale);
                                         int height = Convert.ToInt32(25.0 * scale);
 
                                         process = System.Diagnostics.Process.GetProcessById(Convert.ToInt32(managementObj["ProcessID"]));
                                     
                                         SetParent(process.MainWindowHandle, new WindowInteropHelper(Application.Current.MainWindow).Handle);
-                                        MoveWindow(process.MainWindowHandle, x, y, width, height, true);
+                                        MoveWindow(process.MainWindowHandle, x, y, playerWidht, height, true);
 
                                         // Retries every tick until a child named ffplay with a real
                                         // window handle is found. The ffmpeg child is moved too, but
