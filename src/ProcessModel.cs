@@ -194,7 +194,7 @@ namespace MelvoRio
             }
             enable = true;
             string configRootPath = "C:\\EC\\config.txt";
-            string currentConfigPath = (workingProcessIndex == 1 ? ffmpeg : backupFfmpeg);
+            string currentFfmpegPath = (workingProcessIndex == 1 ? ffmpeg : backupFfmpeg);
             string configPath = workingProcessIndex == 1 ? config : backupConfig;
          
             if (configPath != "Default config")
@@ -221,7 +221,7 @@ namespace MelvoRio
                 configPath = readConfigFile(configRootPath);
             }
             
-            if (File.Exists(currentConfigPath))
+            if (File.Exists(currentFfmpegPath))
             {
                 Process cmdProcess = new Process();
                 // ffmpeg is run itself with the config text as its arguments, so no shell reads
@@ -230,7 +230,7 @@ namespace MelvoRio
                 ProcessStartInfo cmdStartInfo = new ProcessStartInfo()
                 {
 
-                    FileName = currentConfigPath,
+                    FileName = currentFfmpegPath,
                     Arguments = configPath?.Trim(),
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
@@ -319,7 +319,7 @@ namespace MelvoRio
             }
             else
             {
-                App.Logs.add("ERROR", "Process", "Ffmpeg not found: " + currentConfigPath + ", " + Name);
+                App.Logs.add("ERROR", "Process", "Ffmpeg not found: " + currentFfmpegPath + ", " + Name);
                 stop();
             }
         }

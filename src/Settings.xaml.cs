@@ -244,10 +244,10 @@ namespace MelvoRio
         {
             try
             {
-                var appFolder = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath;
+                var configPath = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath;
                 var content = "";
 
-                using (var reader = new StreamReader(appFolder))
+                using (var reader = new StreamReader(configPath))
                 {
                     content = reader.ReadToEnd();
                 }

@@ -265,20 +265,19 @@ namespace MelvoRio
             // Set before the process is launched, so a failed launch leaves enable true until
             // stop() resets it.
             enable = true;
-            // Shadows the field: this local holds the encoder option prefix, not the configured
-            // type name. Unknown types get no prefix.
-            string streamType = "";
+            // The input options for the configured stream type; unknown types get none.
+            string inputOptions = "";
             if (this.streamType == "HLS")
             {
-                streamType = "-re ";
+                inputOptions = "-re ";
             }
             else if (this.streamType == "RTSP over UDP")
             {
-                streamType = "-rtsp_transport udp ";
+                inputOptions = "-rtsp_transport udp ";
             }
             else if (this.streamType == "RTSP over TCP")
             {
-                streamType = "-rtsp_transport tcp ";
+                inputOptions = "-rtsp_transport tcp ";
             }
 
             // One folder per day, with unpadded parts; for example 5 March 2024 gives "2024-3-5".
@@ -293,7 +292,7 @@ namespace MelvoRio
             string safeInputStream = inputStream == null ? null : inputStream.Replace("\"", "");
             // Stream copy into MPEG-TS segments of 3600 seconds, with file names expanded from the
             // current time, e.g. rec_2024-03-05__14-00.ts.
-            string arguments = streamType + "-i \"" + safeInputStream + "\" -c copy -flags -global_header -f segment  -segment_format mpegts -segment_time 3600 -strftime 1  " + "\"" + pathDirectory + "\\rec_%Y-%m-%d__%H-%M.ts\"";
+            string arguments = inputOptions + "-i \"" + safeInputStream + "\" -c copy -flags -global_header -f segment  -segment_format mpegts -segment_time 3600 -strftime 1  " + "\"" + pathDirectory + "\\rec_%Y-%m-%d__%H-%M.ts\"";
             // If the executable path does not exist nothing is launched; it is logged and the
             // writer stopped.
             if (File.Exists(ffmpeg))
@@ -360,10 +359,10 @@ namespace MelvoRio
                             status.changeStatus("started");
                             OnPropertyChanged("Status");
                         }
-                        catch (Exception checkProcess)
+                        catch (Exception err)
                         {
                             /*сообщение об ошибке*/
-                            App.Logs.add("ERROR", "StreamWriter", "Process exist after start error: " + checkProcess);
+                            App.Logs.add("ERROR", "StreamWriter", "Process exist after start error: " + err);
                             /*если флаг рестарт отмечен, то рестартуем*/
                             if (isRestart) {
                                 restart();
@@ -378,9 +377,9 @@ namespace MelvoRio
                     checkStartedProcessTimer.IsEnabled = true;
 
                 }
-                catch (Exception eee)
+                catch (Exception err)
                 {
-                    App.Logs.add("ERROR", "StreamWriter", "StreamWriter process start error: " + eee);
+                    App.Logs.add("ERROR", "StreamWriter", "StreamWriter process start error: " + err);
                     stop();
                 }
             }
@@ -566,10 +565,10 @@ namespace MelvoRio
             {
                 Process.GetProcessById(process.Id);
             }
-            catch (Exception checkProcess)
+            catch (Exception err)
             {
                 /*сообщение об ошибке*/
-                App.Logs.add("ERROR", "StreamWriter", "Process exist error: " + checkProcess);
+                App.Logs.add("ERROR", "StreamWriter", "Process exist error: " + err);
                 /*если флаг рестарт отмечен, то рестартуем*/
                 if (isRestart)
                 {
