@@ -605,7 +605,7 @@ namespace MelvoRio
             {
                 ObservableCollection<ProcessModel> data = ProcessViewModel.processes;
 
-                List<StreamWriterModel> data2 = StreamWriterViewModel.StreamWriter;
+                List<StreamWriterModel> streamWriters = StreamWriterViewModel.StreamWriter;
 
                 for (int i = 0; i < data.Count; i++)
                 {
@@ -626,11 +626,11 @@ namespace MelvoRio
 
 
 
-                for (int i = 0; i < data2.Count; i++)
+                for (int i = 0; i < streamWriters.Count; i++)
                 {
-                    StreamWriterModel process = data2[i];
+                    StreamWriterModel streamWriter = streamWriters[i];
 
-                    string name = process.Name;
+                    string name = streamWriter.Name;
 
                     //обработка названия процесса (потоки и тд)
                     if (name == "Process name" || name == "Назва процесу" || name == "Имя процесса")
@@ -639,7 +639,7 @@ namespace MelvoRio
                     }
 
 
-                    process.Name = name;
+                    streamWriter.Name = name;
                 }
 
 

@@ -264,19 +264,19 @@ namespace MelvoRio
             if (Properties.Settings.Default.isActivePlayer == true)
             {
                 List<PlayerModel> player = new List<PlayerModel>();
-                List<PlayerModel> defaultPlayer = Properties.Settings.Default.player;
+                List<PlayerModel> savedPlayers = Properties.Settings.Default.player;
                 string defFfmpegPath = @"C:\EC\ffmpeg\ffmpeg.exe";
                 string defPlayerPath = @"C:\EC\ffmpeg\ffplay.exe";
                 // With no saved player, one is created from the default paths and empty labels,
                 // inputs and interfaces.
-                if (defaultPlayer.Count == 0)
+                if (savedPlayers.Count == 0)
                 {
                     player.Add(new PlayerModel(defFfmpegPath, defPlayerPath, "", "", "", "", "", "", "", "", "", "", "", ""));
                 }
                 else
                 {
                     // Only the first saved player is used; any others are ignored.
-                    player.Add(new PlayerModel(defaultPlayer[0].Ffmpeg, defaultPlayer[0].Ffplay, defaultPlayer[0].LabelStream1, defaultPlayer[0].LabelStream2, defaultPlayer[0].LabelStream3, defaultPlayer[0].LabelStream4, defaultPlayer[0].InputStream1, defaultPlayer[0].InputStream2, defaultPlayer[0].InputStream3, defaultPlayer[0].InputStream4, defaultPlayer[0].StreamInterface1, defaultPlayer[0].StreamInterface2, defaultPlayer[0].StreamInterface3, defaultPlayer[0].StreamInterface4));
+                    player.Add(new PlayerModel(savedPlayers[0].Ffmpeg, savedPlayers[0].Ffplay, savedPlayers[0].LabelStream1, savedPlayers[0].LabelStream2, savedPlayers[0].LabelStream3, savedPlayers[0].LabelStream4, savedPlayers[0].InputStream1, savedPlayers[0].InputStream2, savedPlayers[0].InputStream3, savedPlayers[0].InputStream4, savedPlayers[0].StreamInterface1, savedPlayers[0].StreamInterface2, savedPlayers[0].StreamInterface3, savedPlayers[0].StreamInterface4));
                 }
                 _player = player;
             }

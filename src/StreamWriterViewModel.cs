@@ -189,14 +189,14 @@ namespace MelvoRio
             // the saved list.
             byte count = Properties.Settings.Default.StreamWriterCount;
             List<StreamWriterModel> streamWriter = new List<StreamWriterModel>();
-            List<StreamWriterModel> defaultStreamWriter = Properties.Settings.Default.streamWriters;
+            List<StreamWriterModel> savedStreamWriters = Properties.Settings.Default.streamWriters;
             string defFfmpegPath = @"C:\EC\ffmpeg\ffmpeg.exe";
             int defArchDeepDays = Properties.Settings.Default.defaultArchiveDeepDays;
             for (int i = 0; i < count; i++)
             {
                 // Slots past the saved list get the default path, placeholder name and default
                 // archive depth, with autostart and restart off.
-                if (i >= defaultStreamWriter.Count)
+                if (i >= savedStreamWriters.Count)
                 {
                     streamWriter.Add(new StreamWriterModel(defFfmpegPath, (string)Application.Current.TryFindResource("processProcessName"), "", defArchDeepDays, "", "", false, false));
                 }
@@ -204,7 +204,7 @@ namespace MelvoRio
                 {
                     // Copied field by field instead of using the saved instances, so each writer
                     // gets fresh runtime state and autostart starts it here.
-                    streamWriter.Add(new StreamWriterModel(defaultStreamWriter[i].Ffmpeg, defaultStreamWriter[i].Name, defaultStreamWriter[i].RecordFolder, defaultStreamWriter[i].ArchiveDeepDays, defaultStreamWriter[i].InputStream, defaultStreamWriter[i].StreamType, defaultStreamWriter[i].IsAutostart, defaultStreamWriter[i].IsRestart));
+                    streamWriter.Add(new StreamWriterModel(savedStreamWriters[i].Ffmpeg, savedStreamWriters[i].Name, savedStreamWriters[i].RecordFolder, savedStreamWriters[i].ArchiveDeepDays, savedStreamWriters[i].InputStream, savedStreamWriters[i].StreamType, savedStreamWriters[i].IsAutostart, savedStreamWriters[i].IsRestart));
                 }
             }
             _streamWriter = streamWriter;
