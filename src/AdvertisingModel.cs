@@ -139,7 +139,7 @@ namespace MelvoRio
         {
             setDefaultAds();
 
-            geConfigAndShowAds();
+            getConfigAndShowAds();
 
             updateConfigTimer = new DispatcherTimer();
             updateConfigTimer.Tick += (sender, e) =>
@@ -152,9 +152,9 @@ namespace MelvoRio
         private void getNewConfigAndShowAds()
         {
             stopShowAds();
-            geConfigAndShowAds();
+            getConfigAndShowAds();
         }
-        private async void geConfigAndShowAds()
+        private async void getConfigAndShowAds()
         {
             advertisingConfig = await getAdvertisingConfig();
             saveBanners(advertisingConfig);

@@ -36,11 +36,11 @@ namespace MelvoRio
             get { return auth; }
         }
 
-        private static double verticalOffest = 0;
-        public static double VerticalOffest
+        private static double verticalOffset = 0;
+        public static double VerticalOffset
         {
-            get { return verticalOffest;  }
-            set { verticalOffest = value; }
+            get { return verticalOffset;  }
+            set { verticalOffset = value; }
         }
 
         /// <summary>

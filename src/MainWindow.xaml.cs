@@ -224,7 +224,7 @@ namespace MelvoRio
             {
                 // Stores the scroll offset and moves the preview player to match it. Any error,
                 // for example when there is no player, is ignored.
-                App.VerticalOffest = main_scroll.VerticalOffset;
+                App.VerticalOffset = main_scroll.VerticalOffset;
 
                 PlayerViewModel.Player[0].movePlayer(main_scroll.VerticalOffset);
             }

@@ -493,7 +493,7 @@ namespace MelvoRio
             }
       
             float scale = (float)(GetWindowsScaling() / 100.0);            
-            int playerWidht = Convert.ToInt32(320.0 * scale);
+            int playerWidth = Convert.ToInt32(320.0 * scale);
             int playerHeight = Convert.ToInt32(180.0 * scale);            
             int mainWindowX = Convert.ToInt32(Application.Current.MainWindow.Left);
             int mainWindowY = Convert.ToInt32(Application.Current.MainWindow.Top);
@@ -537,12 +537,12 @@ namespace MelvoRio
             // The argument is quoted first and then caret-escaped, because cmd strips the carets
             // before ffplay parses the quotes.
             String quotedInput = EscapeForCmd(QuoteArgument(streamInput));
-            String playerArguments = "-noborder -x " + playerWidht + " -y " + playerHeight + " -window_title LantaNix_Player " + quotedInput;
+            String playerArguments = "-noborder -x " + playerWidth + " -y " + playerHeight + " -window_title LantaNix_Player " + quotedInput;
             // When muted, the preview drops its own audio with -an. The level bar is silent in
             // both states.
             if (this.mutePlayer)
             {
-                playerArguments = "-noborder -an -x " + playerWidht + " -y " + playerHeight + " -window_title LantaNix_Player " + quotedInput;
+                playerArguments = "-noborder -an -x " + playerWidth + " -y " + playerHeight + " -window_title LantaNix_Player " + quotedInput;
             } 
     
             // A missing ffplay path skips all launching; it is logged and the player stopped.
@@ -568,7 +568,7 @@ namespace MelvoRio
                 // ffmpeg turns the input audio into a red showvolume bar video, encodes it as NUT
                 // on stdout, and pipes it into a borderless 25-pixel-high ffplay with no audio.
                 // The cmd pipe is why the real window belongs to a child process.
-                playerArguments = EscapeForCmd(this.ffmpeg) + " -y -i " + quotedInput + " -filter_complex \"[0:a] showvolume=f=0.85:t=1:b=2:w=" + playerWidht + ":h=" + barHeight + ":v=1:ds=log:m=r:dm=1:dmc=red\" -an -c:v libx264 -pix_fmt yuv420p -b:v 200k -r 30 -g 60 -bf 2 -f nut - | " + EscapeForCmd(ffplay) + " -x " + playerWidht + " -y " + 25 + " -left " + positionBarX + " -top " + positionBarY + " -noborder -an -i -";
+                playerArguments = EscapeForCmd(this.ffmpeg) + " -y -i " + quotedInput + " -filter_complex \"[0:a] showvolume=f=0.85:t=1:b=2:w=" + playerWidth + ":h=" + barHeight + ":v=1:ds=log:m=r:dm=1:dmc=red\" -an -c:v libx264 -pix_fmt yuv420p -b:v 200k -r 30 -g 60 -bf 2 -f nut - | " + EscapeForCmd(ffplay) + " -x " + playerWidth + " -y " + 25 + " -left " + positionBarX + " -top " + positionBarY + " -noborder -an -i -";
                 ProcessStartInfo startInfoBar = new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
@@ -621,10 +621,10 @@ namespace MelvoRio
                             this.playerHWnd = windowHandle;
                                                                                          
                             int x = Convert.ToInt32(77 * scale);
-                            int y = Convert.ToInt32((380 - Convert.ToInt32(App.VerticalOffest)) * scale);
+                            int y = Convert.ToInt32((380 - Convert.ToInt32(App.VerticalOffset)) * scale);
                             
                             SetParent(windowHandle, new WindowInteropHelper(Application.Current.MainWindow).Handle);
-                            MoveWindow(windowHandle, x, y, playerWidht, playerHeight, true);
+                            MoveWindow(windowHandle, x, y, playerWidth, playerHeight, true);
 
                             status.changeStatus("started");
                             OnPropertyChanged("Status");
@@ -670,13 +670,13 @@ namespace MelvoRio
                                     try
                                     {
                                         int x = Convert.ToInt32(77 * scale);
-                                        int y = Convert.ToInt32((560 - Convert.ToInt32(App.VerticalOffest)) * scale);
+                                        int y = Convert.ToInt32((560 - Convert.ToInt32(App.VerticalOffset)) * scale);
                                         int height = Convert.ToInt32(25.0 * scale);
 
                                         process = System.Diagnostics.Process.GetProcessById(Convert.ToInt32(managementObj["ProcessID"]));
                                     
                                         SetParent(process.MainWindowHandle, new WindowInteropHelper(Application.Current.MainWindow).Handle);
-                                        MoveWindow(process.MainWindowHandle, x, y, playerWidht, height, true);
+                                        MoveWindow(process.MainWindowHandle, x, y, playerWidth, height, true);
 
                                         // Retries every tick until a child named ffplay with a real
                                         // window handle is found. The ffmpeg child is moved too, but
