@@ -587,7 +587,7 @@ namespace MelvoRio
             // saveSettings.
             LanguageChanged += new EventHandler(App_LanguageChanged);
 
-            //Council of languages
+            //The languages offered
 
             m_Languages.Clear();
             m_Languages.Add(new CultureInfo("en-US")); //language en-US
